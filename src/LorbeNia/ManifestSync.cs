@@ -89,8 +89,8 @@ namespace LorbeNia
 				{
 					// Stream straight to disk rather than buffering the whole file in memory
 					// first -- some content files are large.
-					await using var response = await Http.GetStreamAsync( fileUrl, cancellationToken );
-					await using var outFile = File.Create( localPath );
+					using var response = await Http.GetStreamAsync( fileUrl, cancellationToken );
+					using var outFile = File.Create( localPath );
 					await response.CopyToAsync( outFile, cancellationToken );
 				}
 				catch ( Exception ex )
