@@ -126,7 +126,7 @@ namespace LorbeNia
 			}
 		}
 
-		private static string ExePath => Environment.ProcessPath
+		private static string ExePath => System.Reflection.Assembly.GetEntryAssembly()?.Location
 			?? Process.GetCurrentProcess().MainModule?.FileName
 			?? throw new InvalidOperationException( "Could not determine the launcher's own exe path." );
 	}
