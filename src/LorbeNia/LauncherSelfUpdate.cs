@@ -85,6 +85,9 @@ namespace LorbeNia
 			}
 			catch ( Exception ex )
 			{
+				// Put the running exe back if it was already moved aside, so the next start still finds it.
+				if ( !File.Exists( exePath ) && File.Exists( oldPath ) )
+					File.Move( oldPath, exePath );
 				log( "Failed to apply launcher update: " + ex.Message );
 				return false;
 			}

@@ -102,7 +102,8 @@ namespace LorbeNia
 		{
 			var assembly = Assembly.GetExecutingAssembly();
 			var resourceName = "LorbeNia.Assets." + fileName;
-			using var stream = assembly.GetManifestResourceStream( resourceName );
+			// Left open: GDI+ reads from the stream for as long as the image lives.
+			var stream = assembly.GetManifestResourceStream( resourceName );
 			return stream == null ? null : Image.FromStream( stream );
 		}
 

@@ -152,7 +152,7 @@ namespace LorbeNia
 			{
 				var localPath = ToLocalPath( file.Path );
 
-				if ( !File.Exists( localPath ) || ComputeSha256( localPath ) != file.Sha256 )
+				if ( !File.Exists( localPath ) || !string.Equals( ComputeSha256( localPath ), file.Sha256, StringComparison.OrdinalIgnoreCase ) )
 					toDownload.Add( file );
 			}
 

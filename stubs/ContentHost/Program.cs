@@ -58,5 +58,5 @@ object[] ContentFiles() => Directory.EnumerateFiles( contentDir, "*", SearchOpti
 	.Select( f => new { Path = Path.GetRelativePath( contentDir, f ).Replace( '\\', '/' ), Size = new FileInfo( f ).Length, Sha256 = Sha256( f ) } )
 	.ToArray<object>();
 
-// Upper-case hex, the form the launcher's Convert.ToHexString gives and compares against.
-static string Sha256( string path ) => Convert.ToHexString( SHA256.HashData( File.ReadAllBytes( path ) ) );
+// Lower-case hex, the usual form of a SHA-256 listing.
+static string Sha256( string path ) => Convert.ToHexString( SHA256.HashData( File.ReadAllBytes( path ) ) ).ToLowerInvariant();

@@ -25,7 +25,7 @@ namespace LorbeNia.Tests
 			{
 				var bytes = Encoding.UTF8.GetBytes( text );
 				m_Server.Files["/content/" + path] = bytes;
-				manifest.Files.Add( new ManifestFile { Path = path, Size = bytes.Length, Sha256 = BitConverter.ToString( SHA256.Create().ComputeHash( bytes ) ).Replace( "-", "" ) } );
+				manifest.Files.Add( new ManifestFile { Path = path, Size = bytes.Length, Sha256 = BitConverter.ToString( SHA256.Create().ComputeHash( bytes ) ).Replace( "-", "" ).ToLowerInvariant() } );
 			}
 			m_Server.Files["/content/manifest.json"] = Encoding.UTF8.GetBytes( JsonSerializer.Serialize( manifest ) );
 		}
@@ -64,6 +64,10 @@ namespace LorbeNia.Tests
 
 			Assert.True( await Sync( fullVerify: true ) );
 			Assert.Equal( "client", Installed( "ClassicUO.exe" ) );
+
+			// The manifest's lower-case hex matches the file now on disk: nothing is fetched again.
+			m_Server.Files.Remove( "/content/ClassicUO.exe" );
+			Assert.True( await Sync( fullVerify: true ) );
 		}
 
 		[Fact]
