@@ -43,9 +43,9 @@ namespace LorbeNia
 			var exePath = ExePath;
 			var currentVersionText = FileVersionInfo.GetVersionInfo( exePath ).FileVersion ?? "0.0.0.0";
 
-			var hasNewer = Version.TryParse( remote.Version, out var remoteVersion );
+			var hasRemote = Version.TryParse( remote.Version, out var remoteVersion );
 			var hasCurrent = Version.TryParse( currentVersionText, out var currentVersion );
-			if ( !hasNewer || !hasCurrent || remoteVersion <= currentVersion )
+			if ( !hasRemote || !hasCurrent || remoteVersion <= currentVersion )
 			{
 				log( "Launcher is up to date (v" + currentVersionText + ")." );
 				return false;
